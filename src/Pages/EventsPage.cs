@@ -65,7 +65,7 @@ public sealed partial class EventsPage : LauncherPage
         _buying = true;
         try
         {
-            var reply = await Api.PostFormAsync("/launcher/fishing/buy", new() { ["code"] = code }, true);
+            var reply = await Api.PostFormAsync("/launcher/fishing/buy", new Dictionary<string, string> { ["code"] = code }, true);
             if (reply.Ok) { Toast(reply.ErrorText((string?)o["label"] + " dibeli. Ambil di kotak surat game."), false); _fishingTab = 2; }
             else if (reply.Status == 404) Toast("Toko Pancing belum aktif di server.", true);
             else Toast(reply.ErrorText("Pembelian gagal. Poin tidak berkurang."), true);

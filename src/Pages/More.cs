@@ -175,7 +175,7 @@ public sealed class MorePage : LauncherPage
         _paintAction.Text = "MEMBUKA…";
         try
         {
-            var reply = await Api.PostFormAsync("/launcher/boards/ticket", new(), true);
+            var reply = await Api.PostFormAsync("/launcher/boards/ticket", new Dictionary<string, string>(), true);
             if (reply.Status == 401) { Toast("Sesi login sudah habis. Keluar lalu masuk lagi.", true); return; }
             if (reply.Json is null) { Toast("Lukis Papan belum aktif. Tunggu info di Berita.", true); return; }
             string url = (string?)reply.Json?["url"] ?? "";

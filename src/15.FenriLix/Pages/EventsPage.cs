@@ -238,7 +238,7 @@ public sealed partial class EventsPage : LauncherPage
         _buying = true;
         try
         {
-            var r = await Api.PostFormAsync("/launcher/raid/buy", form);
+            var r = await Api.PostFormAsync("/launcher/raid/buy", form, auth: true);
             if (r.Ok) { Toast(r.ErrorText((string?)offer["label"] + " ditukar. Ambil di kotak surat game."), false); _raidError = await AppState.RefreshRaidAsync(); }
             else if (r.Status == 404) Toast("Tukar dari launcher belum aktif. Tukar di game: papan Toko Raid di plaza atau /raid tukar.", true);
             else Toast(r.ErrorText("Penukaran gagal. Lencana tidak berkurang."), true);
@@ -273,7 +273,7 @@ public sealed partial class EventsPage : LauncherPage
     // --- Halloween shop ---
     private async Task LoadHalloweenAsync()
     {
-        var r = await Api.GetAsync("/launcher/halloween");
+        var r = await Api.GetAsync("/launcher/halloween", auth: true);
         if (r.Ok && r.Json is not null) { _halloween = r.Json; _halloweenError = null; }
         else _halloweenError = r.Status switch
         {

@@ -279,7 +279,7 @@ public sealed class ReferralPage : LauncherPage
             marks.VerticalAlignment = VerticalAlignment.Center;
             var texts = Ui.Column(2,
                 Ui.Text($"{(string)f["name"]} · Lv {(int?)f["level"] ?? 0}", 14, "TextSoft", bold: true, wrap: true),
-                Ui.Text($"Pakai kode {Fmt.Ago((double?)f["bound_at"] ?? 0)}" +
+                Ui.Text($"Pakai kode {Fmt.Ago((double?)f["bound_at"] ?? 0, false)}" +
                         (id == "review" ? " · sedang diperiksa admin" : id == "rejected" ? " · ditolak admin" : "") +
                         ((bool?)f["over_limit"] == true ? " · lewat batas bulanan" : ""), 12, "TextDim", wrap: true));
             var body = new DockPanel();
@@ -342,7 +342,7 @@ public sealed class ReferralPage : LauncherPage
                 Ui.Text($"{(string)p["mentor_name"]} (Lv {(int?)p["mentor_level"]}) mengajak {(string)p["student_name"]} jadi murid",
                     14, "TextSoft", bold: true, wrap: true),
                 Ui.Text("Berlaku sampai " + Fmt.WibShort(Fmt.FromUnix((double?)p["invite_expires_at"] ?? 0)), 12, "TextDim", wrap: true)));
-            var card = Ui.Card(body, tinted: true, padding: new Thickness(18, 12, 18, 12));
+            var card = Ui.Card(body, gold: true, padding: new Thickness(18, 12, 18, 12));
             card.Margin = new Thickness(0, 0, 0, 12);
             _content.Children.Add(card);
         }

@@ -121,7 +121,7 @@ public sealed partial class EventsPage : LauncherPage
         _buying = true;
         try
         {
-            var r = await Api.PostFormAsync("/launcher/halloween/buy", new() { ["code"] = code }, needsAccount: true);
+            var r = await Api.PostFormAsync("/launcher/halloween/buy", new Dictionary<string, string> { ["code"] = code }, auth: true);
             if (r.Ok) { Toast(r.ErrorText((string)o["label"] + " dibeli. Ambil di kotak surat game."), false); _halloweenHistory = true; }
             else if (r.Status == 404) Toast("Toko Halloween belum aktif di server.", true);
             else Toast(r.ErrorText("Pembelian gagal. Poin tidak berkurang."), true);
@@ -138,7 +138,7 @@ public sealed partial class EventsPage : LauncherPage
     private async Task LoadEliteAsync(bool force, bool quiet = false)
     {
         if (!force && _elite != null && DateTime.UtcNow - _eliteFetched < TimeSpan.FromSeconds(60)) return;
-        var r = await Api.GetAsync("/launcher/elite", needsAccount: true);
+        var r = await Api.GetAsync("/launcher/elite", auth: true);
         if (r.Ok && r.Json != null)
         {
             _elite = r.Json;
@@ -173,7 +173,7 @@ public sealed partial class EventsPage : LauncherPage
 
     private async Task LoadKillsAsync()
     {
-        var r = await Api.GetAsync("/launcher/elite/kills?limit=10", needsAccount: true);
+        var r = await Api.GetAsync("/launcher/elite/kills?limit=10", auth: true);
         if (r.Ok && r.Json != null) { _kills = r.Json; _killsError = null; }
         else _killsError = r.Status == 404 ? "Peringkat Alpha belum aktif di server. Coba lagi nanti." : AppState.LoadError(r, "peringkat Alpha");
         if (_open == "elite" && _eliteTab == 1) Render();
@@ -181,7 +181,7 @@ public sealed partial class EventsPage : LauncherPage
 
     private async Task LoadDropsAsync()
     {
-        var r = await Api.GetAsync("/launcher/elite/drops", needsAccount: true);
+        var r = await Api.GetAsync("/launcher/elite/drops", auth: true);
         if (r.Ok && r.Json != null) { _drops = r.Json; _dropsError = null; }
         else _dropsError = r.Status == 404 ? "Info drop Alpha belum aktif di server. Coba lagi nanti." : AppState.LoadError(r, "drop Alpha");
         if (_open == "elite" && _eliteTab == 2) Render();

@@ -191,7 +191,7 @@ public sealed class QuestPage : LauncherPage
         if (!streak && !string.IsNullOrWhiteSpace(desc)) inner.Children.Add(Ui.Text(desc, 12.5, "TextMuted", false, true));
         inner.Children.Add(bar);
         inner.Children.Add(Ui.Text(meter, 12, "TextMuted", false, true));
-        var card = Ui.Card(inner, pad: new Thickness(16, 14, 16, 14));
+        var card = Ui.Card(inner, padding: new Thickness(16, 14, 16, 14));
         card.Margin = new Thickness(5);
         return card;
     }
@@ -283,7 +283,7 @@ public sealed class QuestPage : LauncherPage
         if (byDps)
             table.Children.Add(Ui.Text(
                 "DPS = damage terbesar dalam 10 detik, dibagi 10.", 12, "TextMuted", false, true));
-        layout.Children.Add(Ui.Card(table, pad: new Thickness(10)));
+        layout.Children.Add(Ui.Card(table, padding: new Thickness(10)));
 
         var sidebar = new StackPanel();
         sidebar.Children.Add(Ui.Display("REKOR PER HEWAN", 17, "Cream"));
@@ -362,7 +362,7 @@ public sealed class QuestPage : LauncherPage
             table.Children.Add(row);
         }
         if (rank == 0) table.Children.Add(Ui.Text("Belum ada data peringkat.", 13.5, "TextDim", false, true));
-        _view.Children.Add(Ui.Card(table, pad: new Thickness(10)));
+        _view.Children.Add(Ui.Card(table, padding: new Thickness(10)));
         var note = Ui.Text(unit, 12, "TextDim", false, true);
         note.Margin = new Thickness(2, 12, 0, 0);
         _view.Children.Add(note);

@@ -13,7 +13,7 @@ public sealed class DonatePage : LauncherPage {
     public DonatePage() : base("") {
         Body.Children.Remove(Header); Body.Margin = new Thickness(36, 0, 36, 32);
         var hero = Ui.Column(8, Ui.Tag("DONASI"), Ui.Display("Dukung Server NeverFade"));
-        var art = Cards.ArtCard(img => img.Source = Ui.Asset("bg_launcher.jpg"), hero, height: 230, attached: new(() => { }), radius: 20);
+        var art = Cards.ArtCard(img => img.Source = Ui.Asset("bg_launcher.jpg"), hero, height: 230, onClick: new(() => { }), radius: 20);
         art.Cursor = System.Windows.Input.Cursors.Arrow;
         Body.Children.Add(art);
 
@@ -71,7 +71,7 @@ public sealed class DonatePage : LauncherPage {
         if (lines.Count == 0) _history.Children.Add(Ui.Text("Belum ada kode yang diredeem.", 13.5, "TextDim", wrap: true));
         foreach (var line in lines) _history.Children.Add(Ui.Column(2,
             Ui.Text((string?)line["label"] ?? "", 13.5, "TextSoft", true, true),
-            Ui.Text((string?)line["code"] + " → " + (string?)line["character"] + " · " + Fmt.Ago((double?)line["redeemed_at"] ?? 0), 12, "TextDim", wrap: true)).Let(s => s.Margin = new Thickness(0, 0, 0, 10)));
+            Ui.Text((string?)line["code"] + " → " + (string?)line["character"] + " · " + Fmt.Ago((double?)line["redeemed_at"] ?? 0, false), 12, "TextDim", wrap: true)).Let(s => s.Margin = new Thickness(0, 0, 0, 10)));
     }
     private async Task RedeemAsync() {
         if (_busy) return;
@@ -80,7 +80,7 @@ public sealed class DonatePage : LauncherPage {
         if (string.IsNullOrEmpty(_selected)) { Toast("Pilih karakter yang menerima hadiah.", true); return; }
         _busy = true; _redeem.IsEnabled = false;
         try {
-            var result = await Api.PostFormAsync("/launcher/redeem", new() { ["code"] = code, ["entity_id"] = _selected }, auth: true);
+            var result = await Api.PostFormAsync("/launcher/redeem", new Dictionary<string, string> { ["code"] = code, ["entity_id"] = _selected }, auth: true);
             if (result.Ok) { _code.Text = ""; Toast((string?)result.Json?["message"] ?? "Kode berhasil diredeem."); }
             else Toast(result.Status == 401 ? "Sesi login sudah habis. Keluar lalu masuk lagi." : result.ErrorText("Redeem gagal. Coba lagi."), true);
         } finally { _busy = false; await LoadAsync(); }

@@ -190,7 +190,7 @@ namespace SolviLin.Launcher.Pages
             int limit = (int?)o["limit"] ?? 0, bought = (int?)o["bought"] ?? 0;
             var body = new DockPanel();
             var well = new Grid { Width = 128, Height = 128, Margin = new Thickness(0, 0, 18, 0) };
-            well.Children.Add(XGlow("#FFE07A", 150, rise: 140));
+            well.Children.Add(XGlow("#FFE07A", 150, alpha: 140));
             var icon = XIconImage((string)o["icon"], 112); icon.HorizontalAlignment = HorizontalAlignment.Center; icon.VerticalAlignment = VerticalAlignment.Center; XBob(icon, 0, 6);
             well.Children.Add(icon);
             DockPanel.SetDock(well, Dock.Left);

@@ -45,7 +45,7 @@ public sealed partial class EventsPage : LauncherPage
 
         if (_christmas is null)
         {
-            var busy = XText(_christmasError ?? XL("Memuat Natal di Pulau…", "Loading Christmas on the Island…"), 15, XSoft, body: true);
+            var busy = XText(_christmasError ?? XL("Memuat Natal di Pulau…", "Loading Christmas on the Island…"), 15, XSoft, wrap: true);
             busy.Margin = new Thickness(6, 20, 6, 20);
             wrap.Children.Add(busy);
             return;
@@ -118,7 +118,7 @@ public sealed partial class EventsPage : LauncherPage
         var eventStart = (string?)d["event_start"] ?? "";
         var eventEnd = (string?)d["event_end"] ?? "";
         var shopEnd = (string?)d["shop_end"] ?? "";
-        var startAt = Fmt.ParseWib(eventStart);
+        var startAt = Fmt.ParseWib(eventStart, false);
         var upcoming = startAt is not null && startAt > DateTimeOffset.UtcNow;
 
         if (active) { _xmasCountdownAt = Fmt.ParseWib(eventEnd, endOfDay: true); _xmasCountdownLabel = XL("Berakhir dalam", "Ends in"); }
@@ -189,7 +189,7 @@ public sealed partial class EventsPage : LauncherPage
         };
         content.Children.Add(title);
         var subtitle = XText(XL("Salju turun, camp berhias pohon Natal & manusia salju, dan hadiah login tiap hari. Kumpulkan Bintang Salju lalu tukar di Toko Natal.",
-            "Snow is falling, camps are decorated with Christmas trees & snowmen, and there are login gifts every day. Collect Snow Stars and spend them in the Christmas Shop."), body: true);
+            "Snow is falling, camps are decorated with Christmas trees & snowmen, and there are login gifts every day. Collect Snow Stars and spend them in the Christmas Shop."), 15, wrap: true);
         subtitle.MaxWidth = 440;
         subtitle.HorizontalAlignment = HorizontalAlignment.Left;
         subtitle.LineHeight = 22;
@@ -205,7 +205,7 @@ public sealed partial class EventsPage : LauncherPage
         if (_xmasCountdownAt is not null)
         {
             var cd = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 14, 0, 0) };
-            _xmasCountdownCaption = XText(_xmasCountdownLabel, 12.5, "#F3EDF8", semibold: true);
+            _xmasCountdownCaption = XText(_xmasCountdownLabel, 12.5, "#F3EDF8", bold: true);
             _xmasCountdownCaption.VerticalAlignment = VerticalAlignment.Center;
             _xmasCountdownCaption.Margin = new Thickness(0, 0, 10, 0);
             cd.Children.Add(_xmasCountdownCaption);
@@ -216,10 +216,10 @@ public sealed partial class EventsPage : LauncherPage
         }
 
         var cta = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 16, 0, 0) };
-        cta.Children.Add(XButton(XL("Lihat Toko Natal", "Open Christmas Shop"), primary: true, fontSize: 17, pad: new Thickness(24, 12, 24, 11), radius: 16, showArrow: true,
-            onClick: () => { _christmasTab = 0; Render(); ScrollToShop(); }));
-        var infoBtn = XButton(XL("Info event", "Event info"), primary: false, fontSize: 17, pad: new Thickness(22, 12, 22, 12), radius: 16, showArrow: true,
-            onClick: () => { _christmasTab = 2; Render(); ScrollToShop(); });
+        cta.Children.Add(XButton(XL("Lihat Toko Natal", "Open Christmas Shop") + "  ›", true, 17, new Thickness(24, 12, 24, 11), 16, true,
+            () => { _christmasTab = 0; Render(); ScrollToShop(); }));
+        var infoBtn = XButton(XL("Info event", "Event info") + "  ›", false, 17, new Thickness(22, 12, 22, 12), 16, true,
+            () => { _christmasTab = 2; Render(); ScrollToShop(); });
         infoBtn.Margin = new Thickness(12, 0, 0, 0);
         cta.Children.Add(infoBtn);
         content.Children.Add(cta);

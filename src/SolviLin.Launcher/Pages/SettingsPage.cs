@@ -54,7 +54,7 @@ public sealed class SettingsPage : LauncherPage
         DockPanel.SetDock(activePill, Dock.Right);
         accountRow.Children.Add(activePill);
         accountRow.Children.Add(account);
-        left.Children.Add(Ui.Card(accountRow, glow: true));
+        left.Children.Add(Ui.Card(accountRow, gold: true));
 
         left.Children.Add(Ui.SectionLabel("GAME"));
         var gameBox = new StackPanel();
@@ -157,12 +157,12 @@ public sealed class SettingsPage : LauncherPage
     // Translate the news & release notes
     private StackPanel LanguageRow()
     {
-        var idx = Math.Max(0, Array.FindIndex(Translation.Choices, c => c.Id == Translation.Choice));
+        var idx = Math.Max(0, Array.FindIndex(Translation.Choices, c => c.Code == Translation.Choice));
         var desc = Ui.Text(LanguageDescription(), 12, "TextMuted");
         var (pills, _) = Pills("newslang", Translation.Choices.Select(c => c.Label), idx, async i =>
         {
             var before = Translation.Current;
-            Translation.Choice = Translation.Choices[i].Id;
+            Translation.Choice = Translation.Choices[i].Code;
             desc.Text = LanguageDescription();
             if (Translation.Current == before) return;
             Toast(Translation.Active ? $"Berita & catatan rilis: {Translation.Label(Translation.Current)}." : "Berita & catatan rilis kembali ke Bahasa Indonesia.");

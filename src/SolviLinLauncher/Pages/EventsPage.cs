@@ -72,7 +72,7 @@ public sealed partial class EventsPage : LauncherPage
 
     private async Task LoadChristmasAsync()
     {
-        var r = await Api.GetAsync("/launcher/christmas", authenticated: true);
+        var r = await Api.GetAsync("/launcher/christmas", auth: true);
         if (r.Ok && r.Json != null) { _christmas = r.Json; _christmasError = null; }
         else
         {

@@ -28,7 +28,7 @@ public sealed class CharactersPage : LauncherPage
 
     private async Task LoadAsync()
     {
-        var r = await Api.GetAsync("/launcher/account", authed: true);
+        var r = await Api.GetAsync("/launcher/account", auth: true);
         if (r.Ok && r.Json != null)
         {
             _data = r.Json;
