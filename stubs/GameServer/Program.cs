@@ -331,7 +331,7 @@ public sealed partial class StandInWorld : IDisposable
         else if (r["channel"] != "global") throw E(400, "Kanal chat tidak dikenal.");
         m["seq"] = ++_seq;
         _chat.Add(m);
-        return new { message = Msg(m) };
+        return new { message = "Pesan terkirim." };
     }
 
     // ---- characters, friends and clan (of entity_id, else of the first character in one) ----
