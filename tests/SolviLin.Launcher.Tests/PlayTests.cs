@@ -1,4 +1,4 @@
-using System.Text.Json.Nodes;
+using Newtonsoft.Json.Linq;
 using SolviLin.Launcher.Services;
 
 namespace SolviLin.Launcher.Tests;
@@ -18,7 +18,7 @@ public class PlayTests
         if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 
-    static JsonNode? Clusters(string gameDir) => JsonNode.Parse(File.ReadAllText(Path.Combine(gameDir, "clusters.json")))!["clusters"];
+    static JToken? Clusters(string gameDir) => JObject.Parse(File.ReadAllText(Path.Combine(gameDir, "clusters.json")))["clusters"];
 
     [Fact]
     public async Task LaunchAsync_starts_Durango_with_the_settings_session_and_route()
@@ -78,7 +78,7 @@ public class PlayTests
         foreach (var managed in new[] { "lasthuman", "lama", "ip", "kosong" })
             Assert.Equal(s.Url, (string?)clusters[managed]?["gateway_url_root"]);
         Assert.Equal("http://teman.example:7000", (string?)clusters["teman"]?["gateway_url_root"]);
-        Assert.True((bool?)JsonNode.Parse(File.ReadAllText(path))!["offline"]);
+        Assert.True((bool?)JObject.Parse(File.ReadAllText(path))["offline"]);
 
         File.WriteAllText(path, "{rusak");
         Assert.Null(GameRoute.WriteClusterFile());

@@ -1,5 +1,5 @@
 using System.Security.Cryptography;
-using System.Text.Json;
+using Newtonsoft.Json.Linq;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Logging;
@@ -39,11 +39,11 @@ public sealed class UpdateTests : IDisposable
         new(Api.Normalize(Api.BaseUrl), AppState.GameDir, _ => { }, p => progress?.Add(p));
 
     /// <summary>A manifest listing each path as a file of <paramref name="size"/> zero bytes at /f.</summary>
-    static string Manifest(int size, params string[] paths) => JsonSerializer.Serialize(new
+    static string Manifest(int size, params string[] paths) => JObject.FromObject(new
     {
         version = "9",
         files = paths.Select(p => new { path = p, size, sha256 = Convert.ToHexStringLower(SHA256.HashData(new byte[size])), url = "/f" }),
-    });
+    }).ToString();
 
     [Fact]
     public async Task RunAsync_downloads_changed_deletes_marked_keeps_unchanged_and_writes_version()
