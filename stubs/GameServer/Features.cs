@@ -67,10 +67,10 @@ public sealed partial class StandInWorld
         R("POST", "/launcher/boards/ticket", r =>
         {
             var t = Hex(16);
-            _tickets[t] = Now + 300;
-            return new { url = "/boards/paint?ticket=" + t, expires_at = Now + 300 };
+            _tickets[t] = Now + 600; // the More page: "berlaku 10 menit"
+            return new { url = "/boards/paint?ticket=" + t, expires_at = _tickets[t] };
         });
-        R("GET", "/boards/paint", r => _tickets.Remove(r["ticket"] ?? "", out var until) && until > Now
+        R("GET", "/boards/paint", r => _tickets.TryGetValue(r["ticket"] ?? "", out var until) && until > Now
             ? Results.Content("<!doctype html><title>Lukis Papan</title><h1>Lukis Papan (server pengganti)</h1>", "text/html")
             : Results.Content("<!doctype html><h1>Tiket tidak berlaku.</h1>", "text/html", null, 403), false);
     }
