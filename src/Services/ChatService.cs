@@ -18,7 +18,6 @@ public static class ChatService
     private static string? _account;         // akun pemilik pesan di memori
     private static string? _clanFor;         // entity_id karakter yang clan-nya dimuat
     private static bool _polling;
-    private static DateTime _polled = DateTime.MinValue;
 
     /// <summary>Dipicu setelah setiap perubahan (pesan, pemain, clan).</summary>
     public static event Action? Updated;
@@ -47,19 +46,18 @@ public static class ChatService
     public static bool VisibleToMe(ChatEntry m) => !m.IsPm || IsMine(m.From) || IsMine(m.To);
 
     /// <summary>Ambil pesan baru sejak seq terakhir. Tanpa <paramref name="force"/> dilewati
-    /// bila poll lain sedang berjalan atau baru saja selesai. Null = berhasil.</summary>
+    /// bila poll lain sedang berjalan. Null = berhasil.</summary>
     public static async Task<string?> PollAsync(bool force)
     {
         if (!AppState.SignedIn) return "Masuk dulu untuk memakai chat.";
         if (Sender is not { } me) return "Akun ini belum punya karakter. Buat karakter di dalam game.";
-        if (!force && (_polling || DateTime.UtcNow - _polled < TimeSpan.FromSeconds(5))) return null;
+        if (!force && _polling) return null;
         if (_account != AppState.Email) Reset();
         _polling = true;
         try
         {
             var r = await Api.GetAsync($"/durango-chat/messages?entity_id={Api.Enc(me.EntityId)}&after={_last}", auth: true);
             if (!r.Ok || r.Json == null) return AppState.LoadError(r, "chat");
-            _polled = DateTime.UtcNow;
 
             var fresh = Entries(r.Json["messages"]).Where(m => m.Seq > _last).OrderBy(m => m.Seq).ToList();
             foreach (var m in fresh)
