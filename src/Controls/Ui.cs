@@ -47,6 +47,7 @@ public static class Ui
         var panel = new StackPanel();
         foreach (var child in children)
         {
+            ((child as FrameworkElement)?.Parent as Panel)?.Children.Remove(child);
             if (panel.Children.Count > 0 && child is FrameworkElement fe)
                 fe.Margin = new Thickness(fe.Margin.Left, fe.Margin.Top + spacing, fe.Margin.Right, fe.Margin.Bottom);
             panel.Children.Add(child);

@@ -54,7 +54,7 @@ namespace SolviLin.Launcher.Services
             else follows.Remove(islandId);
             AppState.Settings.SetStringSet("elite_follow", follows);
             AppState.Settings.Save();
-            if (!on) EliteRespawn.Remove(islandId);
+            if (!on) foreach (var key in EliteRespawn.Keys.Where(k => k.StartsWith(islandId + "|")).ToList()) EliteRespawn.Remove(key);
         }
 
         public static void ArmElite(string islandId, string boss, DateTimeOffset respawn)

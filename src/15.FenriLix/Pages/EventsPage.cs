@@ -239,7 +239,7 @@ public sealed partial class EventsPage : LauncherPage
         try
         {
             var r = await Api.PostFormAsync("/launcher/raid/buy", form, auth: true);
-            if (r.Ok) { Toast(r.ErrorText((string?)offer["label"] + " ditukar. Ambil di kotak surat game."), false); _raidError = await AppState.RefreshRaidAsync(); }
+            if (r.Ok) { Toast(r.ErrorText((string?)offer["label"] + " ditukar. Ambil di kotak surat game."), false); _raidError = await AppState.RefreshRaidAsync(true); }
             else if (r.Status == 404) Toast("Tukar dari launcher belum aktif. Tukar di game: papan Toko Raid di plaza atau /raid tukar.", true);
             else Toast(r.ErrorText("Penukaran gagal. Lencana tidak berkurang."), true);
         }
