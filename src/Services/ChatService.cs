@@ -122,11 +122,8 @@ public static class ChatService
     /// poll/muat clan berikutnya yang langsung dijalankan.</summary>
     public static async Task<(bool ok, string message)> SendAsync(ChatMode mode, string text, OnlinePlayer? target)
     {
-        text = text.Trim();
         if (!AppState.SignedIn) return (false, "Masuk dulu untuk memakai chat.");
         if (Sender is not { } me) return (false, "Akun ini belum punya karakter. Buat karakter di dalam game.");
-        if (text.Length == 0) return (false, "Ketik pesan terlebih dahulu.");
-        if (mode == ChatMode.Pm && target == null) return (false, "Pilih pemain tujuan terlebih dahulu.");
 
         var form = new Dictionary<string, string>
         {

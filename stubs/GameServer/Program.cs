@@ -10,7 +10,7 @@ using Newtonsoft.Json.Linq;
 StandInServer.Create(args).Run();
 
 /// <summary>One server with its own in-memory state. Options: --urls, --client &lt;folder&gt;,
-/// --data &lt;folder&gt; (accounts.json, content.json), --client-version, --maintenance true.</summary>
+/// --client-version, --maintenance true.</summary>
 public static class StandInServer
 {
     public static WebApplication Create(string[] args)
@@ -20,7 +20,7 @@ public static class StandInServer
         var home = new[] { AppContext.BaseDirectory, Path.GetDirectoryName(typeof(StandInServer).Assembly.Location)!, Directory.GetCurrentDirectory() }
             .FirstOrDefault(d => Directory.Exists(Path.Combine(d, "data"))) ?? AppContext.BaseDirectory;
         var cfg = b.Configuration;
-        var world = new StandInWorld(Path.GetFullPath(cfg["data"] ?? Path.Combine(home, "data")), Path.Combine(home, "data"),
+        var world = new StandInWorld(Path.Combine(home, "data"),
             Path.GetFullPath(cfg["client"] ?? Path.Combine(home, "client")), cfg["client-version"], cfg["maintenance"] == "true");
         b.Services.AddSingleton(world);
         var app = b.Build();
@@ -68,10 +68,10 @@ public sealed partial class StandInWorld : IDisposable
     static readonly HashSet<string> Protected = new(StringComparer.OrdinalIgnoreCase)
         { "account.key", "launcher.session", "launcher_settings.json", "launcher_settings.dev.json" };
 
-    public StandInWorld(string data, string defaultData, string client, string? version, bool maintenance)
+    public StandInWorld(string data, string client, string? version, bool maintenance)
     {
         Data = Load(Path.Combine(data, "accounts.json"));
-        C = Load(Path.Combine(File.Exists(Path.Combine(data, "content.json")) ? data : defaultData, "content.json"));
+        C = Load(Path.Combine(data, "content.json"));
         (_client, _maintenance) = (client, maintenance);
         foreach (var m in Kids(Data["chat"])) { m["seq"] = ++_seq; _chat.Add(m); }
 

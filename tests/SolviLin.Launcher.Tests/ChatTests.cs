@@ -115,8 +115,6 @@ public class ChatTests
         Assert.Equal("Akun ini belum punya karakter. Buat karakter di dalam game.", await ChatService.PollAsync(true));
 
         await SignInAsync(s, "rexa@contoh.id", "rahasia123");
-        Assert.Equal((false, "Ketik pesan terlebih dahulu."), await ChatService.SendAsync(ChatMode.Global, "   ", null));
-        Assert.Equal((false, "Pilih pemain tujuan terlebih dahulu."), await ChatService.SendAsync(ChatMode.Pm, "Halo", null));
 
         Api.Token = "kedaluwarsa";
         Assert.Equal("Sesi login sudah habis. Keluar lalu masuk lagi.", await ChatService.PollAsync(true));

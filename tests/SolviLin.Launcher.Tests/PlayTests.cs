@@ -21,7 +21,7 @@ public class PlayTests
     static JToken? Clusters(string gameDir) => JObject.Parse(File.ReadAllText(Path.Combine(gameDir, "clusters.json")))["clusters"];
 
     [Fact]
-    public async Task LaunchAsync_starts_Durango_with_the_settings_session_and_route()
+    public async Task LaunchAsyncStartsDurangoWithTheSettingsSessionAndRoute()
     {
         await using var s = await Server.StartAsync();
         await s.SignInAsync();
@@ -43,7 +43,7 @@ public class PlayTests
     }
 
     [Fact]
-    public async Task LaunchAsync_refuses_without_game_sign_in_or_authorization()
+    public async Task LaunchAsyncRefusesWithoutGameSignInOrAuthorization()
     {
         await using var s = await Server.StartAsync();
         Assert.StartsWith("Durango.exe tidak ditemukan", await GameClient.LaunchAsync());
@@ -62,7 +62,7 @@ public class PlayTests
     }
 
     [Fact]
-    public async Task WriteClusterFile_moves_managed_clusters_and_keeps_custom_ones()
+    public async Task WriteClusterFileMovesManagedClustersAndKeepsCustomOnes()
     {
         await using var s = await Server.StartAsync();
         var path = Path.Combine(s.GameDir, "clusters.json");

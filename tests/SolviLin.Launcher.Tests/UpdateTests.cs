@@ -46,7 +46,7 @@ public sealed class UpdateTests : IDisposable
     }).ToString();
 
     [Fact]
-    public async Task RunAsync_downloads_changed_deletes_marked_keeps_unchanged_and_writes_version()
+    public async Task RunAsyncDownloadsChangedDeletesMarkedKeepsUnchangedAndWritesVersion()
     {
         await using var s = await Server.StartAsync("--client", Client("v2"), "--client-version", "2.0");
         string G(string f) => Path.Combine(s.GameDir, f);
@@ -69,7 +69,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task RunAsync_skips_installed_version_and_verify_repairs_a_same_size_file()
+    public async Task RunAsyncSkipsInstalledVersionAndVerifyRepairsASameSizeFile()
     {
         await using var s = await Server.StartAsync("--client", Client("v2"), "--client-version", "2.0");
         Install(s.GameDir, "v2", [.. Core, "Durango_Data/readme.txt"]);
@@ -87,7 +87,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task RunAsync_fails_on_checksum_mismatch_and_keeps_the_installed_file()
+    public async Task RunAsyncFailsOnChecksumMismatchAndKeepsTheInstalledFile()
     {
         var client = Client("v2");
         await using var s = await Server.StartAsync("--client", client, "--client-version", "2.0");
@@ -104,7 +104,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task RunAsync_refuses_unsafe_and_protected_paths_before_downloading()
+    public async Task RunAsyncRefusesUnsafeAndProtectedPathsBeforeDownloading()
     {
         foreach (var (bad, why) in new[] { ("../x", "unsafe"), ("a\\..\\..\\x", "unsafe"), ("/tmp/x", "unsafe"),
                      ("account.key", "protected"), ("Launcher.Session", "protected"), ("Durango_Data/game.log", "protected") })
@@ -118,7 +118,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task RunAsync_is_offline_when_the_server_is_unreachable()
+    public async Task RunAsyncIsOfflineWhenTheServerIsUnreachable()
     {
         var r = await new PatchUpdater(CannedServer.ClosedUrl(), _tmp, _ => { }).RunAsync();
 
@@ -127,7 +127,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task Download_from_a_server_that_stops_answering_ends_in_the_error_text()
+    public async Task DownloadFromAServerThatStopsAnsweringEndsInTheErrorText()
     {
         var requests = 0;
         var b = WebApplication.CreateSlimBuilder();
@@ -153,7 +153,7 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task Missing_core_files_offer_the_full_client_which_resumes_and_installs_without_its_top_folder()
+    public async Task MissingCoreFilesOfferTheFullClientWhichResumesAndInstallsWithoutItsTopFolder()
     {
         var client = Client("v2", under: "Durango");
         Write(Path.Combine(client, "Durango", "account.key"), "server");
