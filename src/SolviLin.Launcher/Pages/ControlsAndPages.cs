@@ -81,6 +81,7 @@ public sealed class QuestPage : LauncherPage
         var arena = await arenaTask;
         if (arena != null && arena.Ok && arena.Json != null) _arenaBoard = arena.Json;
         _damage.Clear();
+        _damageError = null;
         Render();
     }
 
@@ -233,7 +234,7 @@ public sealed class QuestPage : LauncherPage
         var opts = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
         void Opt(string group, string[] labels, int selected, Action<int> pick)
         {
-            var (t, _) = Pills(group, labels, selected, i => { pick(i); Render(); });
+            var (t, _) = Pills(group, labels, selected, i => { pick(i); _damageError = null; Render(); });
             t.Margin = new Thickness(0, 0, 18, 6);
             opts.Children.Add(t);
         }
@@ -245,7 +246,7 @@ public sealed class QuestPage : LauncherPage
         var key = DamageKey;
         if (!_damage.TryGetValue(key, out var d))
         {
-            _ = LoadDamageAsync(key);
+            if (_damageError == null) _ = LoadDamageAsync(key);
             _view.Children.Add(_damageError == null
                 ? Ui.Empty("Memuat peringkat damage…")
                 : Ui.Card(Ui.Text(_damageError, 14, "TextMuted", false, true)));
@@ -321,6 +322,7 @@ public sealed class QuestPage : LauncherPage
         var (pills, _) = Pills("rankfilter", ["Damage Umum", "Damage Raid", "Lencana Raid", "Arena Taring"], _rankFilter, i =>
         {
             _rankFilter = i;
+            _damageError = null;
             Render();
         });
         _view.Children.Add(pills);
