@@ -33,7 +33,7 @@ public static class Api
         };
         var c = new HttpClient(handler);
         c.Timeout = TimeSpan.FromSeconds(20);
-        c.DefaultRequestHeaders.UserAgent.ParseAdd($"PelnoZo-Launcher/" + LauncherVersion);
+        c.DefaultRequestHeaders.UserAgent.ParseAdd("PelnoZo-Launcher/" + LauncherVersion);
         c.DefaultRequestHeaders.UserAgent.ParseAdd("(Windows)");
         c.DefaultRequestHeaders.Add("X-Launcher-Version", LauncherVersion);
         return c;

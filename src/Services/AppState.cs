@@ -51,7 +51,7 @@ public static class AppState
     public static void Init(string gameDir)
     {
         GameDir = gameDir;
-        Settings = new Settings(Path.Combine(gameDir, "launcher_settings.json"));
+        Settings = new Settings(Path.Combine(gameDir, LauncherEnvironment.SettingsFile));
         Api.BaseUrl = Settings.Server;
         Email = Settings.Email;
         AccountOwner = Settings.AccountOwner;

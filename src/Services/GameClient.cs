@@ -211,7 +211,7 @@ namespace SolviLin.Launcher.Services
             startInfo.ArgumentList.Add("-screen-height");
             startInfo.ArgumentList.Add(resolution.Length == 2 ? resolution[1] : "900");
             startInfo.ArgumentList.Add("-logFile");
-            startInfo.ArgumentList.Add(Path.Combine(AppState.GameDir, "game.log"));
+            startInfo.ArgumentList.Add(Path.Combine(AppState.GameDir, LauncherEnvironment.GameLogFile));
             startInfo.Environment["SOLVILIN_LAUNCH"] = session;
             startInfo.Environment["DURANGO_AUTOCONNECT"] = GameRoute.AutoConnectTarget();
             if (GameRoute.RelayActive) startInfo.Environment["PELNOZO_ROUTE"] = "relay";
@@ -271,7 +271,7 @@ namespace SolviLin.Launcher.Services
                 },
                 ["offline"] = false
             };
-            File.WriteAllText(Path.Combine(AppState.GameDir, "clusters.json"), root.ToString(), new UTF8Encoding(false));
+            File.WriteAllText(Path.Combine(AppState.GameDir, GameRoute.ClusterFile), root.ToString(), new UTF8Encoding(false));
         }
     }
 }

@@ -16,8 +16,8 @@ namespace SolviLin.Launcher.Services
 
         private static readonly string[] ManagedHosts =
         {
-            "game.playserver.example",
-            "relay.playserver.example",
+            GameHost,
+            RelayHost,
             "203.0.113.10",
             "203.0.113.11",
             "203.0.113.12",

@@ -242,8 +242,8 @@ public sealed partial class PatchUpdater
                     });
                 });
                 var want = ((string)e.F["sha256"]!).ToLowerInvariant();
-                var got2 = await Sha256Async(tmp);
-                if (got2 != want)
+                var have = await Sha256Async(tmp);
+                if (have != want)
                 {
                     File.Delete(tmp);
                     throw new InvalidDataException("checksum mismatch for " + e.Rel);
@@ -271,7 +271,7 @@ public sealed partial class PatchUpdater
                     }
                 }
                 result.Downloaded++;
-                Log($"updated {e.Rel} ({got2})");
+                Log($"updated {e.Rel} ({have})");
             }
 
             // commit the new version last (Android writes version.txt after all files)

@@ -46,7 +46,7 @@ public static class ProblemReport
         try { freeMb = new DriveInfo(Path.GetPathRoot(AppState.GameDir)!).AvailableFreeSpace / (1024 * 1024); }
         catch { }
         return $"platform=pc storage_free_mb={freeMb} cpu={Environment.ProcessorCount} " +
-               $"launcher=pc-2.3.10 client={GameClient.LocalVersion}";
+               $"launcher=pc-{Api.LauncherVersion} client={GameClient.LocalVersion}";
     }
 
     private static JObject Payload(string note) => new()
@@ -111,7 +111,7 @@ public static class ProblemReport
                 ["kind"] = "java_crash",
                 ["reason"] = "LAUNCHER_EXCEPTION",
                 ["timestamp"] = at,
-                ["description"] = "pc launcher 2.3.10",
+                ["description"] = "pc launcher " + Api.LauncherVersion,
                 ["trace"] = split.Length > 1 ? split[1] : "",
             },
         };
