@@ -106,10 +106,10 @@ public static class Boards
         metric.HorizontalAlignment = HorizontalAlignment.Right;
         metric.VerticalAlignment = VerticalAlignment.Center;
         g.Children.Add(At(metric, 2));
-        var r3 = Ui.Text(Fmt.Num((long?)r["hits"] ?? 0), 13.5, "TextSoft");
-        r3.HorizontalAlignment = HorizontalAlignment.Right;
-        r3.VerticalAlignment = VerticalAlignment.Center;
-        g.Children.Add(At(r3, 3));
+        var hits = Ui.Text(Fmt.Num((long?)r["hits"] ?? 0), 13.5, "TextSoft");
+        hits.HorizontalAlignment = HorizontalAlignment.Right;
+        hits.VerticalAlignment = VerticalAlignment.Center;
+        g.Children.Add(At(hits, 3));
 
         // the metric this board does not rank by, with where the damage landed
         var secondary = Ui.Column(0,
