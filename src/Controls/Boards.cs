@@ -206,11 +206,10 @@ public static class Boards
     public static Border Stat(string label, string value, string note, string valueColor = "Cream",
         bool highlight = false)
     {
-        var b = Ui.Card(Ui.Column(2,
+        return Ui.Card(Ui.Column(2,
             Ui.Text(label, 11, "TextMuted", bold: true),
             Ui.Display(value, 30, valueColor),
             Ui.Text(note, 12, "TextSoft", wrap: true)),
             highlight, new Thickness(16, 14, 16, 14));
-        return b;
     }
 }

@@ -133,7 +133,7 @@ public sealed class Settings
     }
 
     public HashSet<string> StringSet(string key) =>
-        (_data[key] as JArray)?.Select(t => (string)t).Where(s => !string.IsNullOrEmpty(s)).Select(s => s).ToHashSet() ?? new HashSet<string>();
+        (_data[key] as JArray)?.Select(t => (string)t).Where(s => !string.IsNullOrEmpty(s)).ToHashSet() ?? new HashSet<string>();
     public void SetStringSet(string key, IEnumerable<string> values) =>
         Set(key, new JArray(values.Take(500)));
 

@@ -107,8 +107,8 @@ public static class Translation
     // launcher was handed.
     public static (string Text, bool Translated) Pick(JObject changelog, string platform, string original)
     {
-        string indonesian = (string)changelog?[platform]?[(object)"source"];
-        string translated = (string)changelog?[platform]?[(object)"text"];
+        string indonesian = (string)changelog?[platform]?["source"];
+        string translated = (string)changelog?[platform]?["text"];
         if (indonesian != null && indonesian == original && !string.IsNullOrWhiteSpace(translated))
             return (translated, translated != original);
         return (original, false);
