@@ -95,7 +95,7 @@ public static class Translation
         if (_changelog == null || _changelogLang != lang ||
             DateTime.UtcNow - _changelogFetched > TimeSpan.FromMinutes(10))
         {
-            var r = await Api.GetAsync(Localize("/download/android/changelog.json", lang), false);
+            var r = await Api.GetAsync(Localize(Feed.ChangelogPath, lang), false);
             _changelog = r.Status == 200 ? r.Json : null;
             _changelogLang = lang;
             _changelogFetched = DateTime.UtcNow;
