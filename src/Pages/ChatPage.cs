@@ -10,7 +10,6 @@ using System.Windows.Media;
 using System.Windows.Shapes;
 using SolviLin.Launcher.Controls;
 using SolviLin.Launcher.Services;
-using DinoUi = SolviLin.Launcher.Controls.Ui;
 
 namespace SolviLin.Launcher.Pages
 {
@@ -31,18 +30,18 @@ namespace SolviLin.Launcher.Pages
         {
             _messages = new StackPanel { Margin = new Thickness(18, 12, 18, 12) };
             _players = new StackPanel();
-            _onlinePill = new TextBlock { Text = "— ONLINE", FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = DinoUi.Brush("Teal") };
-            _playersTitle = new TextBlock { Style = DinoUi.Res<Style>("H2"), FontSize = 15 };
+            _onlinePill = new TextBlock { Text = "— ONLINE", FontSize = 11.5, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("Teal") };
+            _playersTitle = new TextBlock { Style = Ui.Res<Style>("H2"), FontSize = 15 };
             _pmName = new TextBlock { FontSize = 14, FontWeight = FontWeights.SemiBold };
-            _pmSub = new TextBlock { FontSize = 12, Foreground = DinoUi.Brush("TextMuted") };
+            _pmSub = new TextBlock { FontSize = 12, Foreground = Ui.Brush("TextMuted") };
             _input = new TextBox { MaxLength = 200, VerticalContentAlignment = VerticalAlignment.Center };
-            _inputHint = new TextBlock { FontSize = 13.5, Foreground = DinoUi.Brush("TextDim"),
+            _inputHint = new TextBlock { FontSize = 13.5, Foreground = Ui.Brush("TextDim"),
                 Margin = new Thickness(12, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false };
-            _senderName = new TextBlock { FontWeight = FontWeights.Bold, Foreground = DinoUi.Brush("GoldLight") };
+            _senderName = new TextBlock { FontWeight = FontWeights.Bold, Foreground = Ui.Brush("GoldLight") };
 
-            var headChip = new Border { Background = DinoUi.Hex("#248FBF6A"), Padding = new Thickness(10, 4, 12, 4),
-                Child = DinoUi.Row(new Ellipse { Width = 7, Height = 7, Fill = DinoUi.Brush("Teal"), Margin = new Thickness(0, 0, 7, 0) }, _onlinePill) };
-            var headMore = DinoUi.Capsule(headChip);
+            var headChip = new Border { Background = Ui.Hex("#248FBF6A"), Padding = new Thickness(10, 4, 12, 4),
+                Child = Ui.Row(new Ellipse { Width = 7, Height = 7, Fill = Ui.Brush("Teal"), Margin = new Thickness(0, 0, 7, 0) }, _onlinePill) };
+            var headMore = Ui.Capsule(headChip);
 
             HeaderAction(RefreshButton(async () =>
             {
@@ -64,17 +63,17 @@ namespace SolviLin.Launcher.Pages
             _tabButtons = tabs;
 
             // ========= left: conversation =========
-            var pickBtn = DinoUi.Button("Pilih", "GhostButton", (_, _) => PickTarget());
+            var pickBtn = Ui.Button("Pilih", "GhostButton", (_, _) => PickTarget());
             DockPanel.SetDock(pickBtn, Dock.Right);
-            var pickAvatar = DinoUi.Avatar("?", 36);
+            var pickAvatar = Ui.Avatar("?", 36);
             DockPanel.SetDock(pickAvatar, Dock.Left);
-            var pmInfo = DinoUi.Column(0, _pmName, _pmSub);
+            var pmInfo = Ui.Column(0, _pmName, _pmSub);
             pmInfo.Margin = new Thickness(12, 0, 0, 0);
             pmInfo.VerticalAlignment = VerticalAlignment.Center;
             var pickerBar = new DockPanel { Children = { pickBtn, pickAvatar, pmInfo } };
             _pmBar = new Border
             {
-                Background = DinoUi.Brush("Surface"), BorderBrush = DinoUi.Hex("#4DFFCF5C"),
+                Background = Ui.Brush("Surface"), BorderBrush = Ui.Hex("#4DFFCF5C"),
                 BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(3),
                 Padding = new Thickness(12, 8, 12, 8), Margin = new Thickness(0, 0, 0, 10),
                 Cursor = System.Windows.Input.Cursors.Hand, Child = pickerBar, Visibility = Visibility.Collapsed
@@ -84,31 +83,31 @@ namespace SolviLin.Launcher.Pages
             _messageScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _messages };
             var convCard = new Border
             {
-                Background = DinoUi.Hex("#D923211E"), BorderBrush = DinoUi.Brush("Line"),
+                Background = Ui.Hex("#D923211E"), BorderBrush = Ui.Brush("Line"),
                 BorderThickness = new Thickness(1), CornerRadius = new CornerRadius(3), Child = _messageScroll
             };
 
             _senderButton = new Button
             {
-                Style = DinoUi.Res<Style>("BaseButton"), Padding = new Thickness(12, 6, 12, 6),
-                Background = DinoUi.Brush("Surface"), HorizontalAlignment = HorizontalAlignment.Left,
-                Content = DinoUi.Row(
+                Style = Ui.Res<Style>("BaseButton"), Padding = new Thickness(12, 6, 12, 6),
+                Background = Ui.Brush("Surface"), HorizontalAlignment = HorizontalAlignment.Left,
+                Content = Ui.Row(
                     new TextBlock
                     {
-                        FontSize = 12.5, Foreground = DinoUi.Brush("TextSoft"), FontFamily = DinoUi.Res<FontFamily>("BodyFont"),
+                        FontSize = 12.5, Foreground = Ui.Brush("TextSoft"), FontFamily = Ui.Res<FontFamily>("BodyFont"),
                         Inlines = { "Kirim sebagai ", new InlineUIContainer(_senderName) { BaselineAlignment = BaselineAlignment.Center } }
                     },
-                    DinoUi.Icon("\uE70D", 10, "TextDim"))
+                    Ui.Icon("\uE70D", 10, "TextDim"))
             };
             ((FrameworkElement)((StackPanel)_senderButton.Content).Children[1]).Margin = new Thickness(8, 0, 0, 0);
             _senderButton.Click += (_, _) => PickSender();
 
-            var emojiButton = new Button { Style = DinoUi.Res<Style>("IconButton"), Content = "\uE76E", Width = 46, Height = 46, ToolTip = "Emoticon" };
+            var emojiButton = new Button { Style = Ui.Res<Style>("IconButton"), Content = "\uE76E", Width = 46, Height = 46, ToolTip = "Emoticon" };
             _emojiPopup = BuildEmojiPopup(emojiButton);
             emojiButton.Click += (_, _) => _emojiPopup.IsOpen = !_emojiPopup.IsOpen;
             _send = new Button
             {
-                Style = DinoUi.Res<Style>("GoldButton"), Content = "\uE724", FontFamily = DinoUi.Res<FontFamily>("IconFont"),
+                Style = Ui.Res<Style>("GoldButton"), Content = "\uE724", FontFamily = Ui.Res<FontFamily>("IconFont"),
                 Width = 52, Height = 46, Padding = new Thickness(0), ToolTip = "Kirim (Enter)"
             };
             _send.Click += async (_, _) => await SendAsync();
@@ -120,7 +119,7 @@ namespace SolviLin.Launcher.Pages
             DockPanel.SetDock(emojiButton, Dock.Left);
             DockPanel.SetDock(_send, Dock.Right);
             var composer = new DockPanel { Children = { emojiButton, _send, inputBox } };
-            var composeColumn = DinoUi.Column(8, _senderButton, composer);
+            var composeColumn = Ui.Column(8, _senderButton, composer);
             composeColumn.Margin = new Thickness(0, 12, 0, 0);
 
             DockPanel.SetDock(tabStrip, Dock.Top);
@@ -132,12 +131,12 @@ namespace SolviLin.Launcher.Pages
             var playersScroll = new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = _players };
             var playersPanel = new DockPanel();
             _playersTitle.Margin = new Thickness(0, 0, 0, 4);
-            var playersHead = DinoUi.Column(0, _playersTitle, DinoUi.Text("Klik pemain untuk mengirim pesan pribadi.", 12, "TextDim", false, true));
+            var playersHead = Ui.Column(0, _playersTitle, Ui.Text("Klik pemain untuk mengirim pesan pribadi.", 12, "TextDim", false, true));
             playersHead.Margin = new Thickness(0, 0, 0, 12);
             DockPanel.SetDock(playersHead, Dock.Top);
             playersPanel.Children.Add(playersHead);
             playersPanel.Children.Add(playersScroll);
-            var rightCard = new Border { Style = DinoUi.Res<Style>("Card"), Child = playersPanel, Margin = new Thickness(18, 52, 0, 0) };
+            var rightCard = new Border { Style = Ui.Res<Style>("Card"), Child = playersPanel, Margin = new Thickness(18, 52, 0, 0) };
 
             // ========= layout: channel column + online column =========
             var grid = new Grid { Margin = new Thickness(36, 6, 36, 20) };
@@ -214,7 +213,7 @@ namespace SolviLin.Launcher.Pages
             _messages.Children.Clear();
             if (list.Count == 0)
             {
-                var empty = DinoUi.Empty(ChatService.Mode switch
+                var empty = Ui.Empty(ChatService.Mode switch
                 {
                     ChatMode.Pm => "Belum ada pesan pribadi.",
                     ChatMode.Clan => !ChatService.ClanLoaded ? "Memuat chat clan…"
@@ -239,12 +238,12 @@ namespace SolviLin.Launcher.Pages
             {
                 var pill = new Border
                 {
-                    Background = DinoUi.Hex("#1FF2B630"), BorderBrush = DinoUi.Hex("#4DFFCF5C"), BorderThickness = new Thickness(1),
+                    Background = Ui.Hex("#1FF2B630"), BorderBrush = Ui.Hex("#4DFFCF5C"), BorderThickness = new Thickness(1),
                     CornerRadius = new CornerRadius(3), Padding = new Thickness(14, 8, 14, 8), Margin = new Thickness(0, 8, 0, 8),
                     MaxWidth = 520, HorizontalAlignment = HorizontalAlignment.Center,
                     Child = new TextBlock
                     {
-                        FontSize = 12.5, FontWeight = FontWeights.SemiBold, Foreground = DinoUi.Brush("GoldLight"),
+                        FontSize = 12.5, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("GoldLight"),
                         TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center
                     }
                 };
@@ -257,12 +256,12 @@ namespace SolviLin.Launcher.Pages
             var text = new TextBlock
             {
                 FontSize = 14, TextWrapping = TextWrapping.Wrap, LineHeight = 20,
-                Foreground = mine ? DinoUi.Brush("OnGold") : DinoUi.Hex("#ECE6DA")
+                Foreground = mine ? Ui.Brush("OnGold") : Ui.Hex("#ECE6DA")
             };
             Emoticons.Render(text, m.Text, emojiOnly ? 44 : 22);
             UIElement bubble = emojiOnly ? text : new Border
             {
-                Background = mine ? DinoUi.Res<Brush>("GoldGradient") : DinoUi.Brush("SurfaceHi"),
+                Background = mine ? Ui.Res<Brush>("GoldGradient") : Ui.Brush("SurfaceHi"),
                 CornerRadius = mine ? new CornerRadius(6, 2, 6, 6) : new CornerRadius(2, 6, 6, 6),
                 Padding = new Thickness(12, 9, 12, 9), MaxWidth = 520,
                 HorizontalAlignment = mine ? HorizontalAlignment.Right : HorizontalAlignment.Left,
@@ -273,19 +272,19 @@ namespace SolviLin.Launcher.Pages
 
             if (mine)
             {
-                var stamp = DinoUi.Text((m.IsPm && m.To.Length > 0 ? "ke " + m.To + " · " : "") + time, 11.5, "TextDim", false, false);
+                var stamp = Ui.Text((m.IsPm && m.To.Length > 0 ? "ke " + m.To + " · " : "") + time, 11.5, "TextDim", false, false);
                 stamp.HorizontalAlignment = HorizontalAlignment.Right;
-                var mineCol = DinoUi.Column(3, stamp, bubble);
+                var mineCol = Ui.Column(3, stamp, bubble);
                 mineCol.Margin = new Thickness(80, 6, 0, 6);
                 return mineCol;
             }
 
-            var head = new TextBlock { FontSize = 11.5, Foreground = DinoUi.Brush("TextDim") };
-            head.Inlines.Add(new Run(m.From) { Foreground = DinoUi.Hex("#C2DDA8"), FontWeight = FontWeights.SemiBold });
+            var head = new TextBlock { FontSize = 11.5, Foreground = Ui.Brush("TextDim") };
+            head.Inlines.Add(new Run(m.From) { Foreground = Ui.Hex("#C2DDA8"), FontWeight = FontWeights.SemiBold });
             head.Inlines.Add("  ·  " + (m.IsPm ? "pesan pribadi · " : m.Channel == "clan" ? "clan · " : "") + time);
-            var bubbleCol = DinoUi.Column(3, head, bubble);
+            var bubbleCol = Ui.Column(3, head, bubble);
             bubbleCol.Margin = new Thickness(10, 0, 80, 0);
-            var side = DinoUi.Row(DinoUi.Avatar(m.From, 32), bubbleCol);
+            var side = Ui.Row(Ui.Avatar(m.From, 32), bubbleCol);
             side.Margin = new Thickness(0, 6, 0, 6);
             side.Children[0].SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Top);
             return side;
@@ -304,22 +303,22 @@ namespace SolviLin.Launcher.Pages
             _players.Children.Clear();
             foreach (var p in others)
             {
-                var row = DinoUi.Row(
-                    DinoUi.Avatar(p.Name, 30, false, true),
-                    DinoUi.Column(0, DinoUi.Text(p.Name, 13.5, "Text", true, false), DinoUi.Text("Lv " + p.Level + (p.Title.Length > 0 ? " · " + p.Title : ""), 11.5, "TextMuted", false, false)));
+                var row = Ui.Row(
+                    Ui.Avatar(p.Name, 30, false, true),
+                    Ui.Column(0, Ui.Text(p.Name, 13.5, "Text", true, false), Ui.Text("Lv " + p.Level + (p.Title.Length > 0 ? " · " + p.Title : ""), 11.5, "TextMuted", false, false)));
                 ((FrameworkElement)row.Children[1]).Margin = new Thickness(10, 0, 0, 0);
                 var item = new Border
                 {
                     Child = row, Padding = new Thickness(6), CornerRadius = new CornerRadius(3),
                     Background = Brushes.Transparent, Cursor = System.Windows.Input.Cursors.Hand, ToolTip = "Kirim pesan ke " + p.Name
                 };
-                item.MouseEnter += (_, _) => item.Background = DinoUi.Hex("#0FFFFFFF");
+                item.MouseEnter += (_, _) => item.Background = Ui.Hex("#0FFFFFFF");
                 item.MouseLeave += (_, _) => item.Background = Brushes.Transparent;
                 item.MouseLeftButtonUp += (_, _) => StartPm(p);
                 _players.Children.Add(item);
             }
             if (others.Count == 0)
-                _players.Children.Add(DinoUi.Text("Tidak ada pemain lain yang online saat ini.", 12.5, "TextDim", false, true));
+                _players.Children.Add(Ui.Text("Tidak ada pemain lain yang online saat ini.", 12.5, "TextDim", false, true));
         }
 
         // ---------- actions ----------
@@ -342,7 +341,7 @@ namespace SolviLin.Launcher.Pages
                 var list = new StackPanel();
                 foreach (var p in others)
                 {
-                    var b = DinoUi.Button($"{p.Name} (Lv {p.Level})" + (p.Title.Length > 0 ? " - " + p.Title : ""), "BaseButton", (_, _) =>
+                    var b = Ui.Button($"{p.Name} (Lv {p.Level})" + (p.Title.Length > 0 ? " - " + p.Title : ""), "BaseButton", (_, _) =>
                     {
                         close();
                         StartPm(p);
@@ -351,8 +350,8 @@ namespace SolviLin.Launcher.Pages
                     b.Margin = new Thickness(0, 0, 0, 6);
                     list.Children.Add(b);
                 }
-                return DinoUi.Column(12,
-                    DinoUi.Display("Kirim pesan ke", 20, "Cream"),
+                return Ui.Column(12,
+                    Ui.Display("Kirim pesan ke", 20, "Cream"),
                     new ScrollViewer { MaxHeight = 400, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = list },
                     MainWindow.DialogButtons(("Tutup", "BaseButton", close)));
             });
@@ -368,7 +367,7 @@ namespace SolviLin.Launcher.Pages
                 var list = new StackPanel();
                 foreach (var c in chars)
                 {
-                    var b = DinoUi.Button(c.Name, c.EntityId == ChatService.Sender?.EntityId ? "GhostButton" : "BaseButton", (_, _) =>
+                    var b = Ui.Button(c.Name, c.EntityId == ChatService.Sender?.EntityId ? "GhostButton" : "BaseButton", (_, _) =>
                     {
                         close();
                         AppState.SetActiveCharacter(c);
@@ -378,8 +377,8 @@ namespace SolviLin.Launcher.Pages
                     b.Margin = new Thickness(0, 0, 0, 6);
                     list.Children.Add(b);
                 }
-                return DinoUi.Column(12,
-                    DinoUi.Display("Kirim chat sebagai", 20, "Cream"),
+                return Ui.Column(12,
+                    Ui.Display("Kirim chat sebagai", 20, "Cream"),
                     list,
                     MainWindow.DialogButtons(("Tutup", "BaseButton", close)));
             });
@@ -393,7 +392,7 @@ namespace SolviLin.Launcher.Pages
                 var n = idx;
                 var b = new Button
                 {
-                    Style = DinoUi.Res<Style>("BaseButton"), Width = 48, Height = 48, Padding = new Thickness(4),
+                    Style = Ui.Res<Style>("BaseButton"), Width = 48, Height = 48, Padding = new Thickness(4),
                     Margin = new Thickness(2), Background = Brushes.Transparent, BorderThickness = new Thickness(0),
                     Content = new System.Windows.Controls.Image { Source = Emoticons.Image(n), Stretch = Stretch.Uniform }
                 };
@@ -414,7 +413,7 @@ namespace SolviLin.Launcher.Pages
                 PlacementTarget = anchor, Placement = PlacementMode.Top, StaysOpen = false, AllowsTransparency = true,
                 Child = new Border
                 {
-                    Background = DinoUi.Brush("SurfaceHi"), BorderBrush = DinoUi.Brush("LineHi"), BorderThickness = new Thickness(1),
+                    Background = Ui.Brush("SurfaceHi"), BorderBrush = Ui.Brush("LineHi"), BorderThickness = new Thickness(1),
                     CornerRadius = new CornerRadius(3), Padding = new Thickness(8), Child = fileGrid
                 }
             };
