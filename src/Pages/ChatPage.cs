@@ -41,7 +41,7 @@ namespace SolviLin.Launcher.Pages
 
             var headChip = new Border { Background = Ui.Hex("#248FBF6A"), Padding = new Thickness(10, 4, 12, 4),
                 Child = Ui.Row(new Ellipse { Width = 7, Height = 7, Fill = Ui.Brush("Teal"), Margin = new Thickness(0, 0, 7, 0) }, _onlinePill) };
-            var headMore = Ui.Capsule(headChip);
+            var onlineCapsule = Ui.Capsule(headChip);
 
             HeaderAction(RefreshButton(async () =>
             {
@@ -51,7 +51,7 @@ namespace SolviLin.Launcher.Pages
                 if (error != null) Toast(error, true);
                 Render(true);
             }));
-            HeaderAction(headMore);
+            HeaderAction(onlineCapsule);
 
             var (tabStrip, tabs) = Pills("chatmode", new[] { "GLOBAL", "PESAN PRIBADI", "CLAN" }, 0, i =>
             {
@@ -386,8 +386,8 @@ namespace SolviLin.Launcher.Pages
 
         private Popup BuildEmojiPopup(UIElement anchor)
         {
-            var fileGrid = new UniformGrid { Columns = 6 };
-            for (var idx = 1; idx <= 24; idx++)
+            var emojiGrid = new UniformGrid { Columns = 6 };
+            for (var idx = 1; idx <= Emoticons.Count; idx++)
             {
                 var n = idx;
                 var b = new Button
@@ -406,7 +406,7 @@ namespace SolviLin.Launcher.Pages
                     _emojiPopup.IsOpen = false;
                     _input.Focus();
                 };
-                fileGrid.Children.Add(b);
+                emojiGrid.Children.Add(b);
             }
             return new Popup
             {
@@ -414,7 +414,7 @@ namespace SolviLin.Launcher.Pages
                 Child = new Border
                 {
                     Background = Ui.Brush("SurfaceHi"), BorderBrush = Ui.Brush("LineHi"), BorderThickness = new Thickness(1),
-                    CornerRadius = new CornerRadius(3), Padding = new Thickness(8), Child = fileGrid
+                    CornerRadius = new CornerRadius(3), Padding = new Thickness(8), Child = emojiGrid
                 }
             };
         }
