@@ -263,7 +263,7 @@ public sealed class ReferralPage : LauncherPage
             _content.Children.Add(Ui.Empty("Belum ada teman yang memakai kodemu."));
         foreach (var f in friends)
         {
-            var id = (string)f["status"] ?? "ok";
+            var status = (string)f["status"] ?? "ok";
             var marks = Ui.Row();
             foreach (var m in (f["milestones"] as JArray ?? new JArray()).OfType<JObject>())
             {
@@ -280,7 +280,7 @@ public sealed class ReferralPage : LauncherPage
             var texts = Ui.Column(2,
                 Ui.Text($"{(string)f["name"]} · Lv {(int?)f["level"] ?? 0}", 14, "TextSoft", bold: true, wrap: true),
                 Ui.Text($"Pakai kode {Fmt.Ago((double?)f["bound_at"] ?? 0, false)}" +
-                        (id == "review" ? " · sedang diperiksa admin" : id == "rejected" ? " · ditolak admin" : "") +
+                        (status == "review" ? " · sedang diperiksa admin" : status == "rejected" ? " · ditolak admin" : "") +
                         ((bool?)f["over_limit"] == true ? " · lewat batas bulanan" : ""), 12, "TextDim", wrap: true));
             var body = new DockPanel();
             body.Children.Add(marks);
