@@ -91,7 +91,7 @@ public sealed class AuthView : UserControl
         _serverText = new TextBlock { Text = "MEMERIKSA…", FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("TextSoft") };
 
         var top = Ui.Row(
-            new TextBlock { Text = "LAUNCHER v2.3.10", FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("TextSoft"), VerticalAlignment = VerticalAlignment.Center },
+            new TextBlock { Text = "LAUNCHER v" + Api.LauncherVersion, FontSize = 11, FontWeight = FontWeights.SemiBold, Foreground = Ui.Brush("TextSoft"), VerticalAlignment = VerticalAlignment.Center },
             Ui.Capsule(new Border
             {
                 Background = Ui.Hex("#B8141311"), BorderBrush = Ui.Hex("#14FFFFFF"),
@@ -153,7 +153,7 @@ public sealed class AuthView : UserControl
             Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center,
         };
         _activationGroup = new StackPanel();
-        var actLabel = Ui.Row(Label("KODE AKTIVASI"), (FrameworkElement)_actBadge);
+        var actLabel = Ui.Row(Label("KODE AKTIVASI"), _actBadge);
         actLabel.Margin = new Thickness(0, 14, 0, 6);
         _activationGroup.Children.Add(actLabel);
         _activationGroup.Children.Add(WithHint(_activation, "Kode aktivasi"));

@@ -148,7 +148,7 @@ public sealed class SettingsPage : LauncherPage
         right.Children.Add(logout);
 
         var about = Ui.Text(
-            $"Launcher v2.3.10 · Client v{GameClient.LocalVersion}\n" +
+            $"Launcher v{Api.LauncherVersion} · Client v{GameClient.LocalVersion}\n" +
             "Project NeverFade · PC Edition", 12, "TextDim");
         about.Margin = new Thickness(2, 14, 0, 0);
         right.Children.Add(about);
