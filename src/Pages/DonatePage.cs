@@ -13,7 +13,7 @@ public sealed class DonatePage : LauncherPage {
     public DonatePage() : base("") {
         Body.Children.Remove(Header); Body.Margin = new Thickness(36, 0, 36, 32);
         var hero = Ui.Column(8, Ui.Tag("DONASI"), Ui.Display("Dukung Server NeverFade"));
-        var art = Cards.ArtCard(img => img.Source = Ui.Asset("bg_launcher.jpg"), hero, height: 230, onClick: new(() => { }), radius: 20);
+        var art = Cards.ArtCard(img => img.Source = Ui.Asset("bg_launcher.jpg"), hero, height: 230, onClick: () => { }, radius: 20);
         art.Cursor = System.Windows.Input.Cursors.Arrow;
         Body.Children.Add(art);
 
@@ -87,4 +87,4 @@ public sealed class DonatePage : LauncherPage {
     }
 }
 
-internal static class LabelExt { public static T Let<T>(this T value, Action<T> fn) { fn(value); return value; } }
+internal static class LetExtension { public static T Let<T>(this T value, Action<T> fn) { fn(value); return value; } }

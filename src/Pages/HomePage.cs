@@ -28,8 +28,7 @@ public sealed class HomePage : LauncherPage
         var hero = new Grid { Height = 340 };
         var bg = new Border { CornerRadius = new CornerRadius(3), ClipToBounds = true };
         bg.Child = new Backdrop(0.4);
-        var heroArt = bg;
-        heroArt.SizeChanged += (_, e) => heroArt.Clip = new RectangleGeometry(new Rect(e.NewSize), 3, 3);
+        bg.SizeChanged += (_, e) => bg.Clip = new RectangleGeometry(new Rect(e.NewSize), 3, 3);
         hero.Children.Add(bg);
 
         _banner.Background = Hex("#29F2B630");
