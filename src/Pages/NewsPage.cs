@@ -26,7 +26,7 @@ namespace SolviLin.Launcher.Pages
                 _filter = Filters[i].key;
                 Render();
             });
-            _filters = pills.Item1;
+            _filters = pills.Panel;
             Body.Children.Add(_filters);
             Body.Children.Add(_list);
             Feed.Changed += () =>
@@ -68,7 +68,7 @@ namespace SolviLin.Launcher.Pages
             }
 
             var featured = items[0];
-            var artWrap = new Border
+            var spotlightBadge = new Border
             {
                 Background = Ui.Hex("#29F2B630"),
                 BorderBrush = Ui.Hex("#73FFCF5C"),
@@ -93,7 +93,7 @@ namespace SolviLin.Launcher.Pages
                     Ui.CategoryTag(featured.Category),
                     titleBlock,
                     summary),
-                260, () => OpenDetail(featured), Ui.Capsule(artWrap), 18);
+                260, () => OpenDetail(featured), Ui.Capsule(spotlightBadge), 18);
             feat.Margin = new System.Windows.Thickness(0, 0, 0, 14);
             _list.Children.Add(feat);
 

@@ -101,7 +101,7 @@ public sealed class QuestPage : LauncherPage
             return;
         }
         var total = (long?)period["score"] ?? 0;
-        var boxes = (period["boxes"] as JArray)?.LastOrDefault()?["score"]?.ToObject<long?>() ?? 0;
+        var lastBoxScore = (period["boxes"] as JArray)?.LastOrDefault()?["score"]?.ToObject<long?>() ?? 0;
         _resetAt = (double?)period["reset_at"] ?? 0;
 
         _countdown = Ui.Display("", 20, "GoldLight");
@@ -124,8 +124,8 @@ public sealed class QuestPage : LauncherPage
 
         var totals = new TextBlock { FontFamily = Ui.Res<System.Windows.Media.FontFamily>("DisplayFont"), FontSize = 28, Foreground = Ui.Brush("Cream") };
         totals.Inlines.Add(Fmt.Num(total));
-        if (boxes > 0)
-            totals.Inlines.Add(new System.Windows.Documents.Run(" / " + Fmt.Num(boxes))
+        if (lastBoxScore > 0)
+            totals.Inlines.Add(new System.Windows.Documents.Run(" / " + Fmt.Num(lastBoxScore))
                 { Foreground = Ui.Brush("TextMuted"), FontSize = 18 });
         var summary = Ui.Column(2,
             new TextBlock { Text = _tab == 0 ? "SKOR HARIAN" : "SKOR MINGGUAN", Style = Ui.Res<Style>("Eyebrow"), Foreground = Ui.Brush("GoldLight") },
