@@ -16,7 +16,7 @@ namespace SolviLin.Launcher.Pages;
 /// </summary>
 public sealed partial class EventsPage : LauncherPage
 {
-    // --------------------------------------------------------------- tab 2: Christmas on the Island
+    // --------------------------------------------------------------- Christmas on the Island
     private void RenderChristmas()
     {
         Back(_openItem?.Title ?? XL("Natal di Pulau", "Christmas on the Island"));
