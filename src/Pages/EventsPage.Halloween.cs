@@ -132,7 +132,7 @@ public sealed partial class EventsPage : LauncherPage
 
     private static string ShortWib(string wib)
     {
-        return DateTime.TryParseExact(wib, "yyyy-MM-dd HH:mm", global::System.Globalization.CultureInfo.InvariantCulture, global::System.Globalization.DateTimeStyles.None, out var d) ? d.ToString("d MMM HH:mm", new global::System.Globalization.CultureInfo("id-ID")) + " WIB" : (wib ?? "");
+        return DateTime.TryParseExact(wib, "yyyy-MM-dd HH:mm", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out var d) ? d.ToString("d MMM HH:mm", new System.Globalization.CultureInfo("id-ID")) + " WIB" : (wib ?? "");
     }
 
     private async Task LoadEliteAsync(bool force, bool quiet = false)

@@ -18,11 +18,11 @@ namespace SolviLin.Launcher.Pages
         string _xmasCountdownLabel = "";
 
         readonly StackPanel _view = new StackPanel();
-        readonly DispatcherTimer _ticker = new DispatcherTimer { Interval = System.TimeSpan.FromSeconds(1) };
+        readonly DispatcherTimer _ticker = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1) };
 
         string _open = ""; // "" = event list; otherwise the open event: "raid","elite","halloween","fishing","christmas"
 
-        readonly List<(TextBlock Label, double WindowMinutes)> _countdowns
+        readonly List<(TextBlock Label, double DueMs)> _countdowns
             = new List<(TextBlock, double)>();
 
         public EventsPage() : base("Event")
@@ -241,7 +241,7 @@ namespace SolviLin.Launcher.Pages
         // Raid straight away instead of making the player pick the event twice.
         public override void Shown(object arg)
         {
-            _open = arg is string s && (s == "raid" || s == "elite") ? (string)arg : "";
+            _open = arg is string s && (s == "raid" || s == "elite") ? s : "";
             _openItem = null;
             Render();
             Feed.RefreshEventsAsync(AppState.Settings, false);
@@ -275,7 +275,7 @@ namespace SolviLin.Launcher.Pages
             _view.Children.Add(back);
         }
 
-        (string text, string colour, string label, string meta) Status(EventItem e)
+        (string text, string colour, string onFill, string meta) Status(EventItem e)
         {
             if (e.Type == "raid")
             {
