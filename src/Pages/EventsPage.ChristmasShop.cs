@@ -85,9 +85,9 @@ namespace SolviLin.Launcher.Pages
                 "From Santa's daily missions and the in-game Christmas login calendar (1,500 ★ in total). Every character on your account shares this balance."), 12, XDim, wrap: true);
             note.Margin = new Thickness(0, 6, 0, 0);
             mr.Children.Add(note);
-            var coins = XGlass(mr);
-            Grid.SetColumn(coins, 2);
-            g.Children.Add(coins);
+            var balanceCard = XGlass(mr);
+            Grid.SetColumn(balanceCard, 2);
+            g.Children.Add(balanceCard);
 
             // --- Christmas Eve: snow scene, double mission stars, and Mystery
             // Gifts on the first calendar claim.
@@ -96,11 +96,11 @@ namespace SolviLin.Launcher.Pages
                 ("#BDE7FF", 0), ("#5C8DF0", 0.6), ("#3A4FC9", 1)
             };
             var scene = new Grid();
-            var tree = XIconImage("xmas_snow", 150, 0.9);
-            tree.HorizontalAlignment = HorizontalAlignment.Right;
-            tree.VerticalAlignment = VerticalAlignment.Bottom;
-            tree.Margin = new Thickness(0, 0, -10, -10);
-            scene.Children.Add(tree);
+            var snow = XIconImage("xmas_snow", 150, 0.9);
+            snow.HorizontalAlignment = HorizontalAlignment.Right;
+            snow.VerticalAlignment = VerticalAlignment.Bottom;
+            snow.Margin = new Thickness(0, 0, -10, -10);
+            scene.Children.Add(snow);
             var mc = new StackPanel();
             mc.Children.Add(XText(XL("MALAM NATAL", "CHRISTMAS EVE"), 11, "#0D1E4A", true, wrap: true));
             mc.Children.Add(XText(XL("24 Des", "24 Dec"), 32, "#0D1E4A", bold: true));
@@ -156,16 +156,16 @@ namespace SolviLin.Launcher.Pages
                 grid.Children.Add(ChristmasTile(o, currency, balance, open, full));
             page.Children.Add(grid);
 
-            string limit = XMonths(ShortWib((string)d["shop_end"] ?? "7 Jan 2027"));
+            string shopEnd = XMonths(ShortWib((string)d["shop_end"] ?? "7 Jan 2027"));
             var note = XText(full ? XL(
                 $"Kotak surat penuh: {pending} dari {maxPending} kiriman belum diambil. " +
                 "Terima dulu di game, lalu belanja lagi.",
                 $"Mailbox full: {pending} of {maxPending} deliveries not collected yet. " +
                 "Receive them in game first, then shop again.") : XL(
                 "Barang dikirim ke Kotak Surat game · karakter pertama yang menekan Terima mendapat barangnya · " +
-                "tidak bisa dijual di market · toko buka sampai " + limit + ".",
+                "tidak bisa dijual di market · toko buka sampai " + shopEnd + ".",
                 "Items go to the in-game Mailbox · the first character to press Receive gets them · " +
-                "cannot be sold on the market · shop open until " + limit + "."), 12.5,
+                "cannot be sold on the market · shop open until " + shopEnd + "."), 12.5,
                 full ? "#FFB3BD" : XDim, wrap: true);
             note.Margin = new Thickness(4, 14, 4, 0);
             note.TextAlignment = TextAlignment.Center;
@@ -175,11 +175,11 @@ namespace SolviLin.Launcher.Pages
         private static (string label, bool enabled) XBuyState(JObject o, long balance, bool open, bool full)
         {
             int cost = (int?)o["cost"] ?? 0, limit = (int?)o["limit"] ?? 0, bought = (int?)o["bought"] ?? 0;
-            bool maxed = limit > 0 && bought >= limit, rich = balance < cost;
+            bool maxed = limit > 0 && bought >= limit, broke = balance < cost;
             return (!open ? XL("TUTUP", "CLOSED") : maxed ? XL("SUDAH DIBELI", "OWNED") :
                     full ? XL("SURAT PENUH", "MAIL FULL") :
-                    rich ? XL("Kurang ★ ", "Need ★ ") + XNum(cost - balance) : Stars(cost),
-                    open && !maxed && !rich && !full);
+                    broke ? XL("Kurang ★ ", "Need ★ ") + XNum(cost - balance) : Stars(cost),
+                    open && !maxed && !broke && !full);
         }
 
         /// <summary>Main prize: a glowing icon well and a pill on the full-width hero,

@@ -35,7 +35,7 @@ public sealed partial class EventsPage : LauncherPage
             _view.Children.Add(Ui.Empty("Memuat Alpha Elite…"));
             return;
         }
-        var mercy = ((double?)_elite["rein_chance"] ?? 0.025) * 100;
+        var reinChance = ((double?)_elite["rein_chance"] ?? 0.025) * 100;
         var minShare = Math.Round(((double?)_elite["rein_min_share"] ?? 0.05) * 100);
         var lowShareChance = ((double?)_elite["rein_low_share_chance"] ?? 0.02) * 100;
         var lowShare = Math.Round(((double?)_elite["rein_low_share"] ?? 0.02) * 100);
@@ -100,7 +100,7 @@ public sealed partial class EventsPage : LauncherPage
             if (!string.IsNullOrEmpty((string?)island["rein"]))
             {
                 var rein = Ui.Text(
-                    $"Drop reins per akun: {mercy.ToString("0.#", Fmt.Id)}% (min. {minShare:0}% damage), {lowShareChance.ToString("0.#", Fmt.Id)}% (min. {lowShare:0}% damage)",
+                    $"Drop reins per akun: {reinChance.ToString("0.#", Fmt.Id)}% (min. {minShare:0}% damage), {lowShareChance.ToString("0.#", Fmt.Id)}% (min. {lowShare:0}% damage)",
                     12, "TextDim", false, true);
                 rein.Margin = new Thickness(0, 10, 0, 0);
                 body.Children.Add(rein);

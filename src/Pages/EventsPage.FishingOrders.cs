@@ -14,13 +14,13 @@ public sealed partial class EventsPage : LauncherPage
     // surat game belum bisa ditarik dari luar, jadi masih harus diterima in-game.
     static void RenderFishingOrders(StackPanel page, JArray orders)
     {
-        var where = new StackPanel();
+        var list = new StackPanel();
         foreach (var o in orders.OfType<JObject>())
         {
-            var pillar = (string?)o["status"] == "claimed" ? Tag("DIAMBIL", SeaLine, "#C9DCE8", 12) : Tag("DI SURAT", SeaAccent, SeaOn, 12);
+            var badge = (string?)o["status"] == "claimed" ? Tag("DIAMBIL", SeaLine, "#C9DCE8", 12) : Tag("DI SURAT", SeaAccent, SeaOn, 12);
             var row = new DockPanel { Margin = new Thickness(0, 4, 0, 4) };
-            DockPanel.SetDock(pillar, Dock.Right);
-            row.Children.Add(pillar);
+            DockPanel.SetDock(badge, Dock.Right);
+            row.Children.Add(badge);
             var thumb = SeaSlot((string?)o["code"] ?? "", 48, 32, false);
             thumb.Margin = new Thickness(0, 0, 12, 0);
             DockPanel.SetDock(thumb, Dock.Left);
@@ -28,11 +28,11 @@ public sealed partial class EventsPage : LauncherPage
             row.Children.Add(Column(2,
                 SeaText((string?)o["label"] ?? "", 14.5, "#E6F2F8", true),
                 SeaText(Fmt.WibShort(Fmt.FromUnix((double?)o["at"] ?? 0)) + " · " + Fmt.Num((long?)o["cost"] ?? 0) + " Poin Sisik", 12, SeaLight, false)));
-            if (where.Children.Count > 0) where.Children.Add(new Border { Height = 1, Background = Hex(SeaLine), Margin = new Thickness(0, 6, 0, 6) });
-            where.Children.Add(row);
+            if (list.Children.Count > 0) list.Children.Add(new Border { Height = 1, Background = Hex(SeaLine), Margin = new Thickness(0, 6, 0, 6) });
+            list.Children.Add(row);
         }
-        if (where.Children.Count == 0) where.Children.Add(SeaText("Belum ada pembelian.", 13.5, SeaLight, false));
-        page.Children.Add(SeaCardBox(where));
+        if (list.Children.Count == 0) list.Children.Add(SeaText("Belum ada pembelian.", 13.5, SeaLight, false));
+        page.Children.Add(SeaCardBox(list));
         var hint = SeaText("Buka Kotak Surat di game (karakter mana pun di akunmu) lalu tekan Terima. Surat yang belum diterima tidak bisa dihapus.", 12.5, SeaLight, false);
         hint.Margin = new Thickness(2, 12, 0, 0);
         page.Children.Add(hint);

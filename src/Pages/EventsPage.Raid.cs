@@ -145,12 +145,12 @@ public sealed partial class EventsPage : LauncherPage
         {
             int cost = (int?)o["cost"] ?? 0;
             int used = (int?)o["used"] ?? 0;
-            bool disc = (string?)o["kind"] == "material";
+            bool material = (string?)o["kind"] == "material";
             string sub; string subColor;
             if (used >= limit) { sub = $"Kuota minggu ini habis ({used}/{limit})"; subColor = "Red"; }
             else if (balance < cost) { sub = $"Kurang {cost - balance} lencana · terpakai {used}/{limit}"; subColor = "TextDim"; }
             else { sub = (open ? "Bisa ditukar" : "Lencana cukup") + $" · terpakai {used}/{limit}"; subColor = "Teal"; }
-            if (disc) sub = "Bahan Arena · " + sub;
+            if (material) sub = "Bahan Arena · " + sub;
             bool buyable = used < limit && balance >= cost;
 
             var buy = Ui.Button(
@@ -208,10 +208,10 @@ public sealed partial class EventsPage : LauncherPage
         if (_buying) return;
         string code = (string?)offer["code"] ?? "";
         int cost = (int?)offer["cost"] ?? 0;
-        bool disc = (string?)offer["kind"] == "material";
+        bool material = (string?)offer["kind"] == "material";
         var traits = offer["traits"] as JArray;
         var greens = offer["greens"] as JArray;
-        if (disc && (traits is null || greens is null))
+        if (material && (traits is null || greens is null))
         {
             Toast("Bahan Arena ditukar di game: papan Toko Raid di plaza atau /raid tukar.", false);
             return;
@@ -221,7 +221,7 @@ public sealed partial class EventsPage : LauncherPage
             (string?)offer["label"] ?? code, Fmt.Num(cost) + " lencana · sisa " + Fmt.Num(balance - cost)
             + " · maks 2× per minggu", "Dikirim ke kotak surat game (karakter mana pun di akunmu). Tidak bisa dibatalkan.", "TUKAR", "BATAL");
         string? trait = null, green = null;
-        if (disc)
+        if (material)
         {
             dlg.Ok.IsEnabled = false;
             dlg.AddExtra(PickerLabel("TRAIT 1 (TETAP): " + ((string?)offer["base_trait_label"] ?? "").ToUpperInvariant()));
