@@ -71,15 +71,17 @@ public static class Art
             if (cached != null) target.Source = cached;
             return;
         }
+        var file = Path.Combine(CacheDir, Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(url))) + ".img");
         try
         {
             Directory.CreateDirectory(CacheDir);
-            var file = Path.Combine(CacheDir, Convert.ToHexString(SHA1.HashData(Encoding.UTF8.GetBytes(url))) + ".img");
             if (!File.Exists(file))
             {
                 var bytes = await Http.GetByteArrayAsync(url);
                 if (bytes.Length > 2 * 1024 * 1024) return; // refuse oversized
-                await File.WriteAllBytesAsync(file, bytes);
+                var part = file + "." + Guid.NewGuid().ToString("N"); // own file per load, moved in whole
+                await File.WriteAllBytesAsync(part, bytes);
+                File.Move(part, file, true);
             }
             var img = new BitmapImage();
             img.BeginInit();
@@ -93,7 +95,8 @@ public static class Art
         }
         catch
         {
-            Memory[url] = null;
+            Memory.TryAdd(url, null);
+            File.Delete(file); // an undecodable file is fetched again next time
         }
     }
 }

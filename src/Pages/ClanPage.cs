@@ -29,6 +29,7 @@ public sealed class ClanPage : LauncherPage
     private readonly StackPanel _view = new();
 
     private JObject _page;
+    private string _pageEntity;
     private string _error;
     private bool _busy;
 
@@ -64,6 +65,7 @@ public sealed class ClanPage : LauncherPage
             Render();
             return;
         }
+        if (entity != _pageEntity) { _page = null; _pageEntity = entity; }
         var r = await Api.GetAsync($"/launcher/clan/faction?entity_id={Api.Enc(entity)}", true);
         if (r.Ok && r.Json != null) { _page = r.Json; _error = null; }
         else if (r.Status is 400 or 403) _error = r.ErrorText("Gagal memuat clan.");

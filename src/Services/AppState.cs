@@ -76,7 +76,8 @@ public static class AppState
         Characters = new List<CharacterRef>();
         Raid = null;
         Settings.SessionToken = null; Settings.AccountOwner = null;
-        Settings.CharacterName = null; Settings.Save(); Notify();
+        Settings.CharacterName = null; Settings.ActiveCharId = null; Settings.ActiveCharName = null;
+        Settings.Save(); Notify();
     }
     public static void UpdateOwner(string? owner, string? firstCharacter)
     {

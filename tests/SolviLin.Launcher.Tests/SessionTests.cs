@@ -27,9 +27,11 @@ public class SessionTests
         Assert.Equal(401, (await Api.GetAsync("/email/me")).Status);
         Assert.Equal("rexa@contoh.id", (string?)(await Api.GetAsync("/email/me", auth: true)).Json?["email"]);
 
+        AppState.SetActiveCharacter(new CharacterRef("1002", "Kirana"));
         AppState.SignOut();
         Assert.False(AppState.SignedIn);
         Assert.Null(AppState.AccountOwner);
+        Assert.Equal("rexa", AppState.DisplayName);
         Assert.Equal(401, (await Api.GetAsync("/email/me", auth: true)).Status);
     }
 
