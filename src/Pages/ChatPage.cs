@@ -421,7 +421,7 @@ namespace SolviLin.Launcher.Pages
 
         private async Task SendAsync()
         {
-            if (!_send.IsEnabled) return; // Enter saat kiriman sebelumnya belum selesai
+            if (!_send.IsEnabled) return; // Enter while the previous send is still waiting
             var text = _input.Text.Trim();
             if (text.Length == 0) { Toast("Ketik pesan terlebih dahulu.", false); return; }
             if (ChatService.Mode == ChatMode.Pm && _target == null)
